@@ -52,7 +52,7 @@ namespace RalsaZo
         {
             try
             {
-                RememberedSession session = json.Deserialize<RememberedSession>(value ?? "null");
+                RememberedSession session = value == null ? null : json.Deserialize<RememberedSession>(value);
                 // Null or invalid input clears the cache, and the result then reports only whether
                 // deletion worked.
                 if (!Valid(session))
