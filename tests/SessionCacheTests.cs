@@ -96,6 +96,7 @@ namespace RalsaZo.Tests
         [InlineData("alice", "alice.{0}.x.y", 172861, false)]
         public void SaveKeepsOnlyValidSessions(string userId, string template, long offset, bool kept)
         {
+            // Saved again when the second ticks over, so that the code sees the same now.
             long now;
             do
             {
