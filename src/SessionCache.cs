@@ -3,6 +3,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Web.Script.Serialization;
 
 namespace RalsaZo
 {
@@ -19,7 +20,7 @@ namespace RalsaZo
         /// </summary>
         private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("RalsaZo.Desktop.Session.v1");
         private readonly string path;
-        private readonly System.Web.Script.Serialization.JavaScriptSerializer json = new System.Web.Script.Serialization.JavaScriptSerializer();
+        private readonly JavaScriptSerializer json = new JavaScriptSerializer();
 
         public SessionCache(string path) { this.path = path; }
 
